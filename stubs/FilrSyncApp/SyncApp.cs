@@ -15,6 +15,7 @@ namespace FilrSyncApp
     public sealed class SyncApp : IDisposable
     {
         const string Ok = "{\"result\":\"ok\"}";
+        const string PipePrefix = "\\\\.\\pipe\\novell_filr_";
         static readonly string[] ConflictChoices = { "LocalOnly", "ServerOnly", "KeepBothFiles" };
 
         readonly string _user;
@@ -43,17 +44,17 @@ namespace FilrSyncApp
                 else
                     _items[parts[1]] = parts[0];
             }
-            _listener.Bind(new UnixDomainSocketEndPoint("\0\\\\.\\pipe\\novell_filr_" + user));
+            _listener.Bind(new UnixDomainSocketEndPoint("\0" + PipePrefix + user));
             _listener.Listen();
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
         static void Main(string[] args)
         {
-            string user = Environment.GetEnvironmentVariable("LOGNAME") ?? Environment.GetEnvironmentVariable("USER")
-                ?? Environment.GetEnvironmentVariable("LNAME") ?? Environment.GetEnvironmentVariable("USERNAME") ?? Environment.UserName;
-            new SyncApp(user.Trim(), args.Length > 0 ? args[0] : null);
-            Console.WriteLine("Serving \\\\.\\pipe\\novell_filr_" + user.Trim());
+            string user = (Environment.GetEnvironmentVariable("LOGNAME") ?? Environment.GetEnvironmentVariable("USER")
+                ?? Environment.GetEnvironmentVariable("LNAME") ?? Environment.GetEnvironmentVariable("USERNAME") ?? Environment.UserName).Trim();
+            new SyncApp(user, args.Length > 0 ? args[0] : null);
+            Console.WriteLine("Serving " + PipePrefix + user);
             Thread.Sleep(Timeout.Infinite);
         }
 
@@ -131,7 +132,7 @@ namespace FilrSyncApp
                 case "get_state":
                     return Json(new { state = State(path) });
                 case "get_local_changes":
-                    return Json(new { changes = _items.Where(i => i.Key.StartsWith(path) && (i.Value == "modified" || i.Value == "conflict")).Select(i => i.Key) });
+                    return Json(new { changes = _items.Where(i => i.Key.StartsWith(path) && Unsynced(i.Value)).Select(i => i.Key) });
                 case "refresh":
                     Synchronise(path);
                     return Ok;
@@ -142,7 +143,7 @@ namespace FilrSyncApp
                     _items[path] = "offline";
                     return Item(path);
                 case "make_online_only":
-                    if (choice[0] == "delete_unsynced_changes" || (State(choice[1]) != "modified" && State(choice[1]) != "conflict"))
+                    if (choice[0] == "delete_unsynced_changes" || !Unsynced(State(choice[1])))
                         _items[choice[1]] = "online_only";
                     return Item(choice[1]);
                 case "resolve_conflict":
@@ -178,6 +179,11 @@ namespace FilrSyncApp
         string State(string path)
         {
             return _items.TryGetValue(path, out var state) ? state : "online_only";
+        }
+
+        static bool Unsynced(string state)
+        {
+            return state == "modified" || state == "conflict";
         }
 
         string Item(string path)
