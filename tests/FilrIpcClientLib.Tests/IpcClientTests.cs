@@ -201,6 +201,11 @@ namespace FilrIpcClientLib.Tests
             Environment.SetEnvironmentVariable("LOGNAME", User + "_gone");
             Assert.Null(IpcClient.SendCommand(0, "account get_user"));
             Assert.False(IpcClient.GetSyncInfo("My Files/notes.txt", false, out _));
+            Assert.False(IpcClient.accountReset());
+            Assert.False(IpcClient.RemoveObsoletePaths());
+            Assert.False(IpcClient.synchroniseNow("My Files", true));
+            Assert.False(IpcClient.GetWhiteList(out _));
+            Assert.False(IpcClient.DownloadBlocked("badtool.exe", "My Files/a.txt"));
             Assert.Empty(_app.Commands);
         }
 

@@ -57,8 +57,7 @@ namespace FilrIpcClientLib
             try
             {
                 String command = "account reset_state";
-                SendCommand(command);
-                result = true;
+                result = SendCommand(command) != null;
             }
             catch (Exception e)
             {
@@ -74,8 +73,7 @@ namespace FilrIpcClientLib
             try
             {
                 String command = "account remove_obsolete_paths";
-                SendCommand(command);
-                result = true;
+                result = SendCommand(command) != null;
             }
             catch (Exception e)
             {
@@ -100,8 +98,7 @@ namespace FilrIpcClientLib
                     command = "file refresh " + path;
                 }
                 
-                SendCommand(command);
-                result = true;
+                result = SendCommand(command) != null;
             }
             catch (Exception e)
             {

@@ -186,7 +186,7 @@ namespace FilrIpcClientLib
             {
                 string command = "account get_process_lists";
                 whiteList = SendCommand(command);
-                success = true;
+                success = whiteList != null;
 
             }
             catch (Exception ex)
@@ -207,8 +207,7 @@ namespace FilrIpcClientLib
             {
                 string strToFormat = "account local_blocked_process \"{0}\" \"{1}\"";
                 string command = string.Format(strToFormat, processName, path);
-                SendCommand(command);
-                success = true;
+                success = SendCommand(command) != null;
 
             }
             catch (Exception ex)
