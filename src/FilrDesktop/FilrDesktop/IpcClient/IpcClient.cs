@@ -88,7 +88,7 @@ namespace FilrIpcClientLib
             bool result = false;
             try
             {
-                string command = Convert.ToString(string.Empty);
+                string command = string.Empty;
                 if (isFolder)
                 {
                     command = "directory refresh " + path;

@@ -291,8 +291,7 @@ namespace FilrIpcClientLib
                     return success;
 
                 subcmd = "edit_online";
-                string command = "";
-                command = "file " + subcmd + " " + relativePath + "," + id;
+                string command = "file " + subcmd + " " + relativePath + "," + id;
                 //debug inst may not be needed, see comments in sendCommand function.
                 string output = SendCommand(command);
                 if (string.IsNullOrEmpty(output))
@@ -327,9 +326,7 @@ namespace FilrIpcClientLib
             try
             {
                 convertedsrc = path.Replace("\\", "\\\\");
-                string subcmd = "file add_external {\"path\":\"" + convertedsrc + "\",\"info\":" + metadata + ",\"id\":\"" + id + "\",\"md5\":\""+md5+"\"}";
-                string command = "";
-                command =  subcmd;
+                string command = "file add_external {\"path\":\"" + convertedsrc + "\",\"info\":" + metadata + ",\"id\":\"" + id + "\",\"md5\":\""+md5+"\"}";
                 string output = SendCommand(command);
 
                 if (string.IsNullOrEmpty(output) || output.Contains("error"))
